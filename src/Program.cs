@@ -20,6 +20,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Downloader.API;
+using Downloader.StatisticsMessaging;
 
 namespace Downloader
 {
@@ -352,7 +353,7 @@ namespace Downloader
                     var havpath = "havdetectiontool\\sources\\" + aa + "\\havtool.exe";
                     havpath = Path.Combine(Application.StartupPath, havpath);
 
-                    if (File.Exists(havpath))
+                    if (System.IO.File.Exists(havpath))
                     {
                         using (Process p = new Process())
                         {
@@ -520,9 +521,9 @@ namespace Downloader
                 using (var webClient = new WebClient())
                     webClient.DownloadFile(new Uri(jsonUrl + "?q=" + (new System.Random()).Next().ToString()), jsonFile);
 
-                if (File.Exists(jsonFile))
+                if (System.IO.File.Exists(jsonFile))
                 {
-                    var jsonString = File.ReadAllText(jsonFile);
+                    var jsonString = System.IO.File.ReadAllText(jsonFile);
                     applicationData = JsonConvert.DeserializeObject<ApplicationData>(jsonString);
 
                     apkPackageName = applicationData.ApkPackageName;
