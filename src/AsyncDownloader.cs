@@ -372,6 +372,9 @@ namespace Downloader
                 {
                     if (fileSize == GetFileSize(file.UrlPath))
                     {
+                        file.BytesReceived = fileSize;
+                        file.IsComplete = true;
+                        OnDownloadingFileCompleted(file, EventArgs.Empty);
                         return true;
                     }
                 }
