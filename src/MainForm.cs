@@ -62,7 +62,7 @@ namespace Downloader
                 return;
 
             var text = string.Format("{0} MB, {1}, {2} remaining", downloader.ProgressMBytes, downloader.AvgBandwidth, downloader.AvgTimeRemaining);
-            var percentage = Math.Min(downloader.ProgressPercentage, 100);
+            var percentage = downloader.ProgressPercentage;
             BeginInvoke((Action)(() =>
             {
                 progressBar.Value = percentage;
