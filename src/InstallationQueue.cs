@@ -77,6 +77,8 @@ namespace Downloader
                             {
                                 log.Error("Error during starting installation of MSI.", ex);
                                 ActionStatus.SendException(new Exception($"Error during starting installation of MSI. {ex}"));
+                                IsMsiInstalled = false;
+                                Interlocked.Increment(ref filesInstalled);
                             }
 
                         }
@@ -84,11 +86,11 @@ namespace Downloader
                         {
                             using (Process process = new Process() { StartInfo = installData?.ProcessStartInfo })
                             {
-                                
+                                var processStarted = false;
                                 try
                                 {
                                     log.InfoFormat("Start process: '{0}' with arguments: '{1}'", installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments);
-                                    process.Start();
+                                    processStarted = process.Start();
                                 }
                                 catch (Exception ex)
                                 {
@@ -106,9 +108,10 @@ namespace Downloader
                                     ActionStatus.SendStatus(Status.DownloaderDotNetStartInstallation);
                                 }
                                 
-                                process?.WaitForExit();
+                                if (processStarted)
+                                    process?.WaitForExit();
 
-                                var processExitCode = process?.ExitCode ?? -1;
+                                var processExitCode = processStarted ? process.ExitCode : -1;
 
                                 eventData.ExitCode = processExitCode;
 

@@ -46,6 +46,18 @@ namespace Downloader.Tests
             Assert.Equal(0, completed.ExitCode);
             Assert.True(InstallationQueue.IsMsiInstalled);
 
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", StandIn.TempDirectory());
+            try
+            {
+                Install(InstallData.DownloadFileType.MSI, msi);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.False(InstallationQueue.IsMsiInstalled);
+
             Install(InstallData.DownloadFileType.MSI, msi, "1602");
             Assert.Equal(1602, completed.ExitCode);
             Assert.False(InstallationQueue.IsMsiInstalled);
@@ -57,9 +69,13 @@ namespace Downloader.Tests
             Assert.Equal(InstallCompleteEventargs.DownloadFileType.DotNet, completed.FileType);
             Assert.Equal(5, completed.ExitCode);
 
+            Install(InstallData.DownloadFileType.DotNet, Path.Combine(StandIn.TempDirectory(), "absent.exe"));
+            Assert.Equal(-1, completed.ExitCode);
+
             ActionStatus.Stop();
             var messages = standIn.Statistics().Where(message => (string)message["installId"] == installId).ToList();
             Assert.Equal(new[] { "Start", "Completed", "Start", "UserCancellation", "Start", "MsiInstallerInsufficientPermission", "MSIInstallationError",
+                "DownloaderDotNetStartInstallation", "DownloaderDotNetInstallationFailed",
                 "DownloaderDotNetStartInstallation", "DownloaderDotNetInstallationFailed" }, messages.Select(message => (string)message["status"]).Where(status => status != null));
             Assert.Contains(messages, message => (string)message["FileType"] == "MsiLog" && ((string)message["Content"]).Contains("Error 1925"));
         }
