@@ -262,6 +262,11 @@ namespace Downloader
                     log.Debug("Exception during getting file size: " + Files[i].UrlPath, ex);
                     success = false;
                     sw.Stop();
+                    if (++RetryCount > MaxRetryCount)
+                    {
+                        OnDownloadingFileCompleted(Files[i], EventArgs.Empty);
+                        return;
+                    }
                     Thread.Sleep(5 * 1000);
                 }
             }
@@ -384,13 +389,17 @@ namespace Downloader
                     return false;
                 }
 
-                using (FileStream fs = new FileStream(fullPath, fileSize > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                using (FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                 {
                     var request = (HttpWebRequest)WebRequest.Create(file.UrlPath + "?q=" + new Random().Next().ToString());
-                    request.AddRange((int)fileSize);
+                    request.AddRange(fileSize);
                     file.BytesReceived = fileSize;
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
+                        if (response.StatusCode != HttpStatusCode.PartialContent)
+                            file.BytesReceived = 0;
+                        fs.SetLength(file.BytesReceived);
+                        fs.Position = file.BytesReceived;
                         using (var stream = response.GetResponseStream())
                         {
                             var bytesRead = 0;
