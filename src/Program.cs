@@ -125,7 +125,7 @@ namespace Downloader
                             {
                                 MessageBox.Show("BelvoToLauncher currently is installing. Please wait!", "Message", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-                                while (client.ReadByte() != 1)
+                                while (client.ReadByte() == 1)
                                     Thread.Sleep(1000);
                             }
                             else
@@ -242,16 +242,23 @@ namespace Downloader
                     {
                         pipeServer.WaitForConnection();
 
-                        if (isMSIRunning == true)
+                        try
                         {
-                            while (isMSIRunning)
+                            if (isMSIRunning == true)
                             {
-                                Thread.Sleep(1000);
-                                pipeServer.WriteByte(1);
+                                while (isMSIRunning)
+                                {
+                                    Thread.Sleep(1000);
+                                    pipeServer.WriteByte(1);
+                                }
                             }
+                            else
+                                pipeServer.WriteByte(0);
                         }
-                        else
-                            pipeServer.WriteByte(0);
+                        catch (IOException ex)
+                        {
+                            log.Warn("The other instance has left the pipe.", ex);
+                        }
                     }
                 }) { IsBackground = true }.Start();
             }

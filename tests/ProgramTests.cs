@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -19,12 +22,13 @@ namespace Downloader.Tests
             this.standIn = standIn;
         }
 
-        private string[] Run(string home, string arguments, string localAppData)
+        private string[] Run(string home, string arguments, string localAppData, string msiexecSeconds = "1")
         {
             var start = new ProcessStartInfo(Path.Combine(StandIn.Stubs, "start"), arguments) { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = home;
             foreach (var name in new[] { "XDG_DATA_HOME", "MSIEXEC_EXIT_CODE", "MSIEXEC_LOG" })
                 start.EnvironmentVariables.Remove(name);
+            start.EnvironmentVariables["MSIEXEC_SECONDS"] = msiexecSeconds;
             using (var process = Process.Start(start))
                 Assert.True(process.WaitForExit(120000), "the program did not exit by itself");
 
@@ -43,6 +47,26 @@ namespace Downloader.Tests
             var package = Path.Combine(folders[0], "BelvoTo.msi");
             Assert.Equal(System.IO.File.ReadAllBytes(StandIn.Package), System.IO.File.ReadAllBytes(package));
             Assert.Contains("Installing package: " + package, System.IO.File.ReadAllText(Path.Combine(folders[0], "BelvoTo.log")));
+            Assert.Equal(new[] { "DownloaderInitialization", "DownloaderEnterSilentMode", "Start", "Completed" }, statuses);
+        }
+
+        [Fact]
+        public async Task SilentInstallGoesOnWhenASecondInstanceLeavesThePipe()
+        {
+            var folders = Enumerable.Range(0, 4).Select(i => StandIn.TempDirectory()).ToArray();
+            var secondInstance = Task.Run(() =>
+            {
+                Assert.True(SpinWait.SpinUntil(() => System.IO.File.Exists(Path.Combine(folders[0], "BelvoTo.log")), 60000));
+                using (var client = new NamedPipeClientStream("stop-downloader-pipe"))
+                {
+                    client.Connect(5000);
+                    Assert.Equal(1, client.ReadByte());
+                }
+            });
+
+            var statuses = Run(StandIn.TempDirectory(), "/q " + string.Join(" ", folders), folders[3], "4");
+
+            await secondInstance;
             Assert.Equal(new[] { "DownloaderInitialization", "DownloaderEnterSilentMode", "Start", "Completed" }, statuses);
         }
 
