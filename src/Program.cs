@@ -102,7 +102,7 @@ namespace Downloader
                 AppDomain currentDomain = AppDomain.CurrentDomain;
                 currentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
-                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"].ToString();
+                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"];
                 emulatorType = ConfigurationManager.AppSettings["EmulatorType"].ToString();
 
 
@@ -175,7 +175,7 @@ namespace Downloader
                     }
                 }
 
-                int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out retryCount);
+                retryCount = int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out var configuredRetryCount) ? configuredRetryCount : retryCount;
 
                 silentMode = ConfigurationManager.AppSettings["SilentMode"];
 
@@ -457,7 +457,8 @@ namespace Downloader
             {
                 string downloadUrl;
 
-                using (MemoryStream memory = new MemoryStream((new WebClient()).DownloadData(string.Format("{0}?q={1}", url, new System.Random().Next().ToString()))))
+                using (WebClient webClient = new WebClient())
+                using (MemoryStream memory = new MemoryStream(webClient.DownloadData(string.Format("{0}?q={1}", url, new System.Random().Next().ToString()))))
                 using (StreamReader sr = new StreamReader(memory))
                 {
                     JObject jsonInfoObject = JObject.Parse(sr.ReadToEnd());
