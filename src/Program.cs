@@ -39,7 +39,7 @@ namespace Downloader
         public static string haxmData = string.Empty;
         public static string virtualizationData = string.Empty;
 
-        public static string sUrl = string.Empty;
+        public static string referrerUrl = string.Empty;
 
         public static string installId = string.Empty;
 
@@ -221,8 +221,8 @@ namespace Downloader
 
             if (!isQuietMode)
             {
-                var ausex = e.ExceptionObject as Exception;
-                MessageBox.Show(string.Format("Exception: {0}. At: {1}.", ausex.Message, ausex.StackTrace), "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                var exception = e.ExceptionObject as Exception;
+                MessageBox.Show(string.Format("Exception: {0}. At: {1}.", exception.Message, exception.StackTrace), "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -316,7 +316,7 @@ namespace Downloader
 
             log.InfoFormat("Virtualization enabled: {0}", isVirtualizationEnabled);
 
-            ActionStatus.Initialize(installId, Application.ProductVersion, sUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
+            ActionStatus.Initialize(installId, Application.ProductVersion, referrerUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
             ActionStatus.SendSysInfo(sysInfo, haxmData, virtualizationData, bandwidth);
             ActionStatus.SendStatus(Status.DownloaderInitialization);
 
@@ -344,7 +344,7 @@ namespace Downloader
         }
 
 
-        #region Virtulization
+        #region Virtualization
 
 
         public static bool IsVirtualizationEnabled(bool isWindows7, bool is64BitOS, out string virtData)
@@ -354,10 +354,10 @@ namespace Downloader
             {
                 if (isWindows7)
                 {
-                    var aa = (is64BitOS) ? "amd64" : "i386";
+                    var architecture = (is64BitOS) ? "amd64" : "i386";
 
                     var exitCode = 0;
-                    var havpath = "havdetectiontool\\sources\\" + aa + "\\havtool.exe";
+                    var havpath = "havdetectiontool\\sources\\" + architecture + "\\havtool.exe";
                     havpath = Path.Combine(Application.StartupPath, havpath);
 
                     if (System.IO.File.Exists(havpath))
@@ -536,7 +536,7 @@ namespace Downloader
 
                     apkPackageName = applicationData.ApkPackageName;
 
-                    sUrl = applicationData.ReferrerUrl;
+                    referrerUrl = applicationData.ReferrerUrl;
 
                     log.Info(string.Format("Data read from json: '{0}'", jsonString));
 
@@ -586,13 +586,13 @@ namespace Downloader
 
         #region Connection Check
 
-        private static bool NetworkConnectionCheck(string[] siteAddtesses)
+        private static bool NetworkConnectionCheck(string[] siteAddresses)
         {
             log.Info("Initialization of network connection checking.");
 
-            if (siteAddtesses != null && siteAddtesses.Length > 0 && !string.IsNullOrEmpty(siteAddtesses[0]))
+            if (siteAddresses != null && siteAddresses.Length > 0 && !string.IsNullOrEmpty(siteAddresses[0]))
             {
-                var siteConnection = new SiteConnectionChecker(siteAddtesses);
+                var siteConnection = new SiteConnectionChecker(siteAddresses);
 
                 if (siteConnection.IsAnyResponse())
                 {
