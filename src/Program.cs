@@ -244,7 +244,7 @@ namespace Downloader
 
                         try
                         {
-                            if (isMSIRunning == true)
+                            if (isMSIRunning)
                             {
                                 while (isMSIRunning)
                                 {
@@ -385,7 +385,7 @@ namespace Downloader
                             case -3: virtData = "Cannot run the hardware-assisted virtualization detection tool." + Environment.NewLine + "This tool runs on computers that have a processor from Intel, AMD or VIA."; break;
                         }
 
-                        return (exitCode == 0) ? true : false;
+                        return exitCode == 0;
                     }
 
                     log.Warn(string.Format("Can't find HAVTool file (virtualization is false): '{0}'.", havpath));
@@ -503,7 +503,7 @@ namespace Downloader
         private static bool TryReadApplicationData(string jsonUrl, int maxRetryCount)
         {
             var retryCountLoop = 0;
-            while (!ReadApplicationData(gameJsonUrl))
+            while (!ReadApplicationData(jsonUrl))
             {
                 if (!isQuietMode && 
                     MessageBox.Show("Can't read application data from server.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
@@ -564,10 +564,7 @@ namespace Downloader
                     request.Method = "HEAD";
                     request.KeepAlive = false;
 
-                    using (var response = (HttpWebResponse)request.GetResponse())
-                    {
-                        var responseStatusCode = response.StatusCode;
-                    }
+                    request.GetResponse().Dispose();
 
                     return true;
                 }
