@@ -116,7 +116,7 @@ namespace Downloader
                     {
                         totalBytesReceived += file.BytesReceived;
                     }
-                    return int.Parse(Math.Truncate((double.Parse(totalBytesReceived.ToString()) / double.Parse(TotalBytes.ToString()) * 100)).ToString());
+                    return Convert.ToInt32(Math.Truncate((double)totalBytesReceived / TotalBytes * 100));
                 }
                 return 0;
             }
@@ -179,7 +179,7 @@ namespace Downloader
         {
             get
             {
-                var tRemaining = TimeSpan.FromSeconds(TimeRemaining.TotalSeconds);
+                var tRemaining = TimeRemaining;
                 var remaining = string.Empty;
                 if (tRemaining.Hours >= 1)
                 {
