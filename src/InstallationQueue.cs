@@ -59,14 +59,14 @@ namespace Downloader
                     if (installData != null)
                     {
                         var eventData = new InstallCompleteEventargs();
-                        if (installData != null && installData.FileType == InstallData.DownloadFileType.MSI)
+                        if (installData.FileType == InstallData.DownloadFileType.MSI)
                         {
                             try
                             {
-                                string filePath = installData?.ProcessStartInfo?.FileName;
+                                string filePath = installData.ProcessStartInfo?.FileName;
                                 log.Debug($"MSI file path: '{filePath}'.");
 
-                                var msiSetup = new MsiSetup(installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments, Program.isQuietMode);
+                                var msiSetup = new MsiSetup(filePath, installData.ProcessStartInfo?.Arguments, Program.isQuietMode);
 
                                 msiSetup.SetupComplete += MsiSetup_SetupComplete;
                                 Program.isMSIRunning = true;
@@ -84,32 +84,32 @@ namespace Downloader
                         }
                         else
                         {
-                            using (Process process = new Process() { StartInfo = installData?.ProcessStartInfo })
+                            using (Process process = new Process() { StartInfo = installData.ProcessStartInfo })
                             {
                                 var processStarted = false;
                                 try
                                 {
-                                    log.InfoFormat("Start process: '{0}' with arguments: '{1}'", installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments);
+                                    log.InfoFormat("Start process: '{0}' with arguments: '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                                     processStarted = process.Start();
                                 }
                                 catch (Exception ex)
                                 {
-                                    log.Error($"Starting of process: '{process?.StartInfo?.FileName}' with arguments: '{process?.StartInfo?.Arguments}' has error: {ex.Message}", ex);
-                                    ActionStatus.SendException(new Exception($"Starting of process: '{process?.StartInfo?.FileName}' with arguments: '{process?.StartInfo?.Arguments}' has error: {ex.Message}"));
+                                    log.Error($"Starting of process: '{process.StartInfo.FileName}' with arguments: '{process.StartInfo.Arguments}' has error: {ex.Message}", ex);
+                                    ActionStatus.SendException(new Exception($"Starting of process: '{process.StartInfo.FileName}' with arguments: '{process.StartInfo.Arguments}' has error: {ex.Message}"));
                                 }
 
-                                var filePath = process?.StartInfo?.FileName ?? string.Empty;
+                                var filePath = process.StartInfo.FileName ?? string.Empty;
 
                                 StartInstall?.Invoke(filePath, null);
 
-                                if(installData?.FileType == InstallData.DownloadFileType.DotNet)
+                                if(installData.FileType == InstallData.DownloadFileType.DotNet)
                                 {
                                     eventData.FileType = InstallCompleteEventargs.DownloadFileType.DotNet;
                                     ActionStatus.SendStatus(Status.DownloaderDotNetStartInstallation);
                                 }
                                 
                                 if (processStarted)
-                                    process?.WaitForExit();
+                                    process.WaitForExit();
 
                                 var processExitCode = processStarted ? process.ExitCode : -1;
 
@@ -117,9 +117,9 @@ namespace Downloader
 
                                 CompleteInstall?.Invoke(filePath, eventData);
 
-                                log.Info($"Process: '{installData?.ProcessStartInfo?.FileName}' exited with code: {processExitCode}.");
+                                log.Info($"Process: '{process.StartInfo.FileName}' exited with code: {processExitCode}.");
 
-                                if (installData?.FileType == InstallData.DownloadFileType.DotNet)
+                                if (installData.FileType == InstallData.DownloadFileType.DotNet)
                                 {
                                     
                                     switch (processExitCode)
@@ -133,7 +133,7 @@ namespace Downloader
                                             break;
                                         default:
                                             
-                                            var fileNameWithNotComletedInstalationResult = $"Microsoft .NET Framework 4.5.1 Setup_{DateTime.Now.ToString("yyyyMMdd")}_*.html";
+                                            var failedSetupLogPattern = $"Microsoft .NET Framework 4.5.1 Setup_{DateTime.Now.ToString("yyyyMMdd")}_*.html";
 
                                             log.Error($".NET Framework installation is failed with code: {processExitCode}");
 
@@ -142,7 +142,7 @@ namespace Downloader
                                                      : new DirectoryInfo(Path.GetTempPath());
                                             if (Directory.Exists(di.FullName))
                                             {
-                                                var firstFileFound = di.GetFiles(fileNameWithNotComletedInstalationResult, SearchOption.TopDirectoryOnly)
+                                                var firstFileFound = di.GetFiles(failedSetupLogPattern, SearchOption.TopDirectoryOnly)
                                                      .OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
                                                 if (firstFileFound != null)
                                                 {
